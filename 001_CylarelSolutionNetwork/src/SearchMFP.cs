@@ -71,6 +71,11 @@ namespace Cylarel.Solution.Network
         /// </summary>
         public int DefaultTimeout = 3000;
 
+        /// <summary>
+        /// Address the sysName request is sent to.
+        /// </summary>
+        public IPAddress BroadcastAddress = IPAddress.Broadcast;
+
         public MFPSearcher()
         {
             this.m_workerObject = new Worker(this);
@@ -154,7 +159,7 @@ namespace Cylarel.Solution.Network
                     Thread stopWk = new Thread(new ThreadStart(stopper.Start));
                     stopWk.Start();
 
-                    EndPoint brodcast = new IPEndPoint(IPAddress.Broadcast, SnmpPort);
+                    EndPoint brodcast = new IPEndPoint(this.m_searcher.BroadcastAddress, SnmpPort);
                     client.SendTo(this.Request, brodcast);
 
                     // The event is checked only between datagrams. A blocked receive ends only
