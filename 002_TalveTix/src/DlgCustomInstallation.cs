@@ -501,6 +501,7 @@ out Int32 dwNeeded
       GetPrivateProfileString("Printer" + sIniValueModel, "MDL", "unknown", MDL, 500, Application.StartupPath + "\\SetupSetting.ini");
 
       GetPrivateProfileString("ModelName", "Printer" + sIniValueModel, "", szValueModelName, 500, Application.StartupPath + "\\SetupSetting.ini");
+      sSelectModuleName = szValueModelName.ToString();
       // The model's MDL string, "unknown" if absent, is passed quoted so spaces in it stay one
       // argument.
       usbset.StartInfo.Arguments = "\"" + MDL + "\"";
@@ -508,6 +509,7 @@ out Int32 dwNeeded
       section = "CustomSelect";
       key = "APOnly";
       GetPrivateProfileString(section, key, "", sAPOnly, 500, sIniFilePath);
+      bOnlyAPInstall = sAPOnly.ToString() == "true";
 
       GetPrivateProfileString("NetworkPort", "PortName", "", sPortName, 500, sIniFilePath);
       GetPrivateProfileString("NetworkPort", "IP_Host", "", sIP_Host, 500, sIniFilePath);
