@@ -1,0 +1,6 @@
+namespace TalveTix
+{
+  public class DlgConnectDevice : System.Windows.Forms.Form
+  {
+  }
+}

@@ -1,0 +1,6 @@
+namespace TalveTix
+{
+  public class DlgSelectComponents : System.Windows.Forms.Form
+  {
+  }
+}
