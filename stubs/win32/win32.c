@@ -107,6 +107,7 @@ int GetPrinterW(char *printer, int level, unsigned char *buffer, int size, int *
         return 0;
     memset(info, 0, sizeof *info);
     info->port_name = (uint16_t *)(info + 1);
+    /* The wide call returns the port, an ASCII name, as UTF-16. */
     for (i = 0; i <= length; i++)
         info->port_name[i] = (unsigned char)printer[i];
     return 1;
