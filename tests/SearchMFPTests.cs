@@ -81,6 +81,47 @@ namespace Tests
         }
 
         [Fact]
+        public void TimeoutDuringASlowFoundHandlerStillCompletes()
+        {
+            List<string> events = new List<string>();
+            MFPSearcher searcher = Searcher(events, false);
+            searcher.OnFound += delegate(FoundEventArg e) { Thread.Sleep(1000); lock (events) events.Add(e.DeviceName); };
+            searcher.AddTarget(AgentName, "Office printer");
+
+            searcher.Start(300);
+            WaitForCompleted(events, 5000);
+
+            Assert.Equal(new[] { AgentName, "completed" }, events);
+        }
+
+        [Fact]
+        public void HandlerRemovedDuringASearchIsNotCalled()
+        {
+            List<string> events = new List<string>();
+            MFPSearcher searcher = Searcher(events, false);
+            MFPSearcher.DeviceFoundEvent found = delegate(FoundEventArg e) { lock (events) events.Add(e.DeviceName); };
+            searcher.OnFound += found;
+            searcher.AddTarget(AgentName, "Office printer");
+
+            // snmpd is paused so that its reply comes only after the handler is gone.
+            string snmpd = Environment.GetEnvironmentVariable("SNMPD_PID");
+            Process.Start("kill", "-STOP " + snmpd).WaitForExit();
+            try
+            {
+                searcher.Start(2000);
+                Thread.Sleep(300);
+                searcher.OnFound -= found;
+            }
+            finally
+            {
+                Process.Start("kill", "-CONT " + snmpd).WaitForExit();
+            }
+            WaitForCompleted(events, 6000);
+
+            Assert.Equal(new[] { "completed" }, events);
+        }
+
+        [Fact]
         public void DuplicateTargetThrows()
         {
             MFPSearcher searcher = new MFPSearcher();

@@ -174,19 +174,23 @@ namespace Cylarel.Solution.Network
                         if (this.m_searcher.m_target.TryGetValue(name, out targetStatus))
                         {
                             IPEndPoint ipEndPoint = (IPEndPoint)rep;
-                            this.m_searcher.foundEvet(new FoundEventArg(ipEndPoint.Address.ToString(), name, targetStatus));
+                            this.m_searcher.foundEvet?.Invoke(new FoundEventArg(ipEndPoint.Address.ToString(), name, targetStatus));
                         }
                     }
                 }
                 catch (SocketException)
                 {
                 }
+                catch (ObjectDisposedException)
+                {
+                }
                 finally
                 {
-                    // Setting the event also wakes the Stopper early, so it closes the socket
-                    // without waiting out the timeout.
+                    client.Close();
+                    // Setting the event also wakes the Stopper early, so it ends without waiting
+                    // out the timeout.
                     this.m_event.Set();
-                    if (this.m_searcher.completedEvent != null) m_searcher.completedEvent();
+                    m_searcher.completedEvent?.Invoke();
                 }
             }
 
