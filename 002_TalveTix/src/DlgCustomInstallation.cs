@@ -227,6 +227,7 @@ out Int32 dwNeeded
         }
 
       }
+      startProc.Dispose();
 
     }
 
@@ -291,6 +292,7 @@ out Int32 dwNeeded
         }
 
       }
+      startProc.Dispose();
 
     }
     #endregion
@@ -452,6 +454,7 @@ out Int32 dwNeeded
           }
         }
       }
+      startPrinter.Dispose();
     }
 
     private void SetUILanguage()
@@ -558,6 +561,7 @@ out Int32 dwNeeded
           }
         }
       }
+      usbset.Dispose();
 
       // The worker starts only when CustomSelect.ini exists. Otherwise there is no progress,
       // RunWorkerCompleted never fires, and DlgFinished is never shown.
