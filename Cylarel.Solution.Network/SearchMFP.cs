@@ -47,7 +47,7 @@ namespace Cylarel.Solution.Network
         private Worker m_workerObject;
         private Thread m_workerThread;
         private Dictionary<string, string> m_target;
-        private DeviceFoundEvent foundEvet;
+        private DeviceFoundEvent foundEvent;
         private SearchCompletedEvent completedEvent;
 
         public delegate void DeviceFoundEvent(FoundEventArg e);
@@ -56,8 +56,8 @@ namespace Cylarel.Solution.Network
 
         public event DeviceFoundEvent OnFound
         {
-            add { foundEvet += value; }
-            remove { foundEvet -= value; }
+            add { foundEvent += value; }
+            remove { foundEvent -= value; }
         }
 
         public event SearchCompletedEvent OnCompleted
@@ -146,10 +146,9 @@ namespace Cylarel.Solution.Network
                     this.m_event.Reset();
                     // Without an OnFound handler nothing is sent, but the finally block still
                     // raises OnCompleted.
-                    if (this.m_searcher.foundEvet == null) return;
+                    if (this.m_searcher.foundEvent == null) return;
 
-                    int buffSize = client.ReceiveBufferSize;
-                    byte[] buffer = new byte[buffSize];
+                    byte[] buffer = new byte[client.ReceiveBufferSize];
                     EndPoint rep = new IPEndPoint(IPAddress.Any, 0);
 
                     // ReceiveFrom blocks with no timeout of its own. The Stopper closes the socket
@@ -159,22 +158,22 @@ namespace Cylarel.Solution.Network
                     Thread stopWk = new Thread(new ThreadStart(stopper.Start));
                     stopWk.Start();
 
-                    EndPoint brodcast = new IPEndPoint(this.m_searcher.BroadcastAddress, SnmpPort);
-                    client.SendTo(this.Request, brodcast);
+                    EndPoint broadcast = new IPEndPoint(this.m_searcher.BroadcastAddress, SnmpPort);
+                    client.SendTo(this.Request, broadcast);
 
                     // The event is checked only between datagrams. A blocked receive ends only
                     // when the socket is closed.
                     while (!this.m_event.WaitOne(0, false))
                     {
                         int recvLen = client.ReceiveFrom(buffer, ref rep);
-                        string targetStatus;
+                        string descr;
 
-                        string name = ParseMessages(buffer, recvLen);
+                        string name = ParseSysName(buffer, recvLen);
 
-                        if (this.m_searcher.m_target.TryGetValue(name, out targetStatus))
+                        if (this.m_searcher.m_target.TryGetValue(name, out descr))
                         {
                             IPEndPoint ipEndPoint = (IPEndPoint)rep;
-                            this.m_searcher.foundEvet?.Invoke(new FoundEventArg(ipEndPoint.Address.ToString(), name, targetStatus));
+                            this.m_searcher.foundEvent?.Invoke(new FoundEventArg(ipEndPoint.Address.ToString(), name, descr));
                         }
                     }
                 }
@@ -210,7 +209,7 @@ namespace Cylarel.Solution.Network
             /// Returns the name string from a reply, or an empty string when the reply does not
             /// have the expected shape or length.
             /// </summary>
-            private string ParseMessages(byte[] response, int size)
+            private string ParseSysName(byte[] response, int size)
             {
                 if (response == null)
                     throw new ArgumentNullException("message is cannot null");
