@@ -28,7 +28,7 @@ namespace TalveTix
     private bool bRunOnce;
     private bool bRunOnceWSS = false;
 
-    string sDeviceConnetedInfor;
+    string sDeviceNotConnectedInfo;
     static System.Resources.ResourceManager SysLanguageRM = new System.Resources.ResourceManager("TalveTix.Resourcees.localize",
         System.Reflection.Assembly.GetExecutingAssembly());
 
@@ -101,7 +101,7 @@ out Int32 dwNeeded
     string sIniFilePathModel;
     string sIniSectionModelCount;
     string sIniKeyModelCount;
-    StringBuilder sInimModelCountValue = new StringBuilder(500);
+    StringBuilder sIniModelCountValue = new StringBuilder(500);
 
     public DlgConnectDevice DlgConnectDeviceWirelessNetwork;
     public DlgSelectComponents DlgSelectComponents1;
@@ -135,7 +135,7 @@ out Int32 dwNeeded
       InitializeComponent();
       SetUILanguage();
       // Runs from the constructor, so any connection prompt appears before the form is shown. It
-      // needs sDeviceConnetedInfor, so SetUILanguage must come first.
+      // needs sDeviceNotConnectedInfo, so SetUILanguage must come first.
       Installation();
 
     }
@@ -145,8 +145,6 @@ out Int32 dwNeeded
     private void InstallScanner()
     {
 
-      string section;
-      string key;
       StringBuilder sScannerDriver = new StringBuilder(500);
       StringBuilder sInstallFolder = new StringBuilder(500);
       StringBuilder sInstaller = new StringBuilder(500);
@@ -163,9 +161,7 @@ out Int32 dwNeeded
 
 
       SetupSettingPath = Application.StartupPath + "\\SetupSetting.ini";
-      section = "CustomSelect";
-      key = "ScannerDriver";
-      GetPrivateProfileString(section, key, "", sScannerDriver, 500, sIniFilePath);
+      GetPrivateProfileString("CustomSelect", "ScannerDriver", "", sScannerDriver, 500, sIniFilePath);
       if (sScannerDriver.ToString() != "")
       {
         if (sPortType == "Network")
@@ -188,7 +184,7 @@ out Int32 dwNeeded
         }
         if (Directory.Exists(ScannerPath) || Directory.Exists(ScannerPathX86))
         {
-          startProc.StartInfo.FileName = Path.ToString() + sInstaller.ToString();
+          startProc.StartInfo.FileName = Path + sInstaller.ToString();
           startProc.StartInfo.Arguments = "-s /removeonly -f1\"" + Path + sUninstall + "\" -f2\"" + System.IO.Path.GetTempPath() + sUninstall + ".log\"";
           startProc.StartInfo.Arguments = "-s /removeonly -f1\"" + Path + sUninstall + "\" -f2\"" + System.IO.Path.GetTempPath() + sUninstall + ".log\"";
 
@@ -207,7 +203,7 @@ out Int32 dwNeeded
         }
 
 
-        startProc.StartInfo.FileName = Path.ToString() + sInstaller.ToString();
+        startProc.StartInfo.FileName = Path + sInstaller.ToString();
         if (sPortType == "Network")
         {
           startProc.StartInfo.Arguments = "-s -f2\"" + System.IO.Path.GetTempPath() + sInstaller + ".log\" /z\"port:" + sIP_Host + "\"";
@@ -233,8 +229,6 @@ out Int32 dwNeeded
 
     private void InstallWIANetworkScanner()
     {
-      string section;
-      string key;
       StringBuilder sScannerDriver = new StringBuilder(500);
       StringBuilder sInstallFolder = new StringBuilder(500);
       StringBuilder sInstaller = new StringBuilder(500);
@@ -248,9 +242,7 @@ out Int32 dwNeeded
       Path = Environment.GetEnvironmentVariable("windir") + "\\Temp\\PRISALIATemp\\";
 
       SetupSettingPath = Application.StartupPath + "\\SetupSetting.ini";
-      section = "CustomSelect";
-      key = "ScannerDriver";
-      GetPrivateProfileString(section, key, "", sScannerDriver, 500, sIniFilePath);
+      GetPrivateProfileString("CustomSelect", "ScannerDriver", "", sScannerDriver, 500, sIniFilePath);
       // The WIA scanner is installed only for a network connection and only when a scanner driver
       // was chosen. It uses the separate ...WIANetwork keys.
       if ((sScannerDriver.ToString() != "")&&(sPortType == "Network"))
@@ -262,7 +254,7 @@ out Int32 dwNeeded
         ScannerPathX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + " (x86)" + sInstallFolder.ToString();
         if (Directory.Exists(ScannerPath) || Directory.Exists(ScannerPathX86))
         {
-          startProc.StartInfo.FileName = Path.ToString() + sInstaller.ToString();
+          startProc.StartInfo.FileName = Path + sInstaller.ToString();
           startProc.StartInfo.Arguments = "-s /removeonly -f1\"" + Path + sUninstall + "\" -f2\"" + System.IO.Path.GetTempPath() + sUninstall + ".log\"";
           startProc.StartInfo.Arguments = "-s /removeonly -f1\"" + Path + sUninstall + "\" -f2\"" + System.IO.Path.GetTempPath() + sUninstall + ".log\"";
 
@@ -279,7 +271,7 @@ out Int32 dwNeeded
         }
 
 
-        startProc.StartInfo.FileName = Path.ToString() + sInstaller.ToString();
+        startProc.StartInfo.FileName = Path + sInstaller.ToString();
         startProc.StartInfo.Arguments = "-s -f2\"" + System.IO.Path.GetTempPath() + sInstaller + ".log\" /z\"port:" + sIP_Host + "\"";
         try
         {
@@ -313,13 +305,12 @@ out Int32 dwNeeded
       bool ok = GetPrinterW(hPrinter, 2, IntPtr.Zero, 0, out dwNeeded);
       if (dwNeeded > 0)
       {
-        IntPtr pAddr = Marshal.AllocHGlobal((Int32)dwNeeded);
-        ok = GetPrinterW(hPrinter, 2, pAddr, (int)dwNeeded, out dwNeeded);
+        IntPtr pAddr = Marshal.AllocHGlobal(dwNeeded);
+        ok = GetPrinterW(hPrinter, 2, pAddr, dwNeeded, out dwNeeded);
         if (ok)
         {
           //在这里取得PRINTER_INFO_2
-          PRINTER_INFO_2 Printer_Info_2 = new PRINTER_INFO_2();
-          Printer_Info_2 = (PRINTER_INFO_2)Marshal.PtrToStructure(pAddr, typeof(PRINTER_INFO_2));
+          PRINTER_INFO_2 Printer_Info_2 = (PRINTER_INFO_2)Marshal.PtrToStructure(pAddr, typeof(PRINTER_INFO_2));
           // The port name is read as Unicode because the wide GetPrinterW fills the buffer. The
           // field is kept as IntPtr so it can be read directly from the unmanaged buffer, which
           // must still be alive here, before FreeHGlobal.
@@ -336,11 +327,11 @@ out Int32 dwNeeded
       // One Process object is reused for removal and install. Each Start comes only after
       // WaitForExit, with StartInfo rewritten in between.
       Process startPrinter = new Process();
-      string ProcPath1;
+      string ProcPath;
       string ProcPathX86;
       string Path;
       Path = Environment.GetEnvironmentVariable("windir") + "\\Temp\\PRISALIATemp\\";
-      ProcPath1 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\PRISALIA\\PrinterDriver";
+      ProcPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\PRISALIA\\PrinterDriver";
       ProcPathX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + " (x86)" + "\\PRISALIA\\PrinterDriver";
       string SetupSettingPath = Application.StartupPath + "\\SetupSetting.ini";
       int count;
@@ -379,13 +370,13 @@ out Int32 dwNeeded
           // installed.
           if (_InstallFolder.ToString() != "")
           {
-            ProcPath1 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + _InstallFolder.ToString();
+            ProcPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + _InstallFolder.ToString();
             ProcPathX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + " (x86)" + _InstallFolder.ToString();
-            startPrinter.StartInfo.FileName = Path.ToString() + _Installer.ToString();
+            startPrinter.StartInfo.FileName = Path + _Installer.ToString();
             // An existing folder under either Program Files or Program Files (x86) counts as an
             // earlier install. Its removal runs and is awaited before the new install, so the two
             // never overlap.
-            if (Directory.Exists(ProcPath1) || Directory.Exists(ProcPathX86))
+            if (Directory.Exists(ProcPath) || Directory.Exists(ProcPathX86))
             {
               startPrinter.StartInfo.Arguments = "-s /removeonly -f1\"" + Path + _Uninstall + "\" -f2\"" + System.IO.Path.GetTempPath() + _Uninstall + ".log\"";
               try
@@ -404,7 +395,7 @@ out Int32 dwNeeded
             {
 
 
-              startPrinter.StartInfo.FileName = Path.ToString() + _Installer.ToString();
+              startPrinter.StartInfo.FileName = Path + _Installer.ToString();
               // sPortType is only ever "Driver", "File" or "Network", as set in Installation.
               switch (sPortType)
               {
@@ -466,7 +457,7 @@ out Int32 dwNeeded
         System.Threading.Thread.CurrentThread.CurrentCulture = SysLanguageCI;
         System.Threading.Thread.CurrentThread.CurrentUICulture = SysLanguageCI;
 
-        sDeviceConnetedInfor = SysLanguageRM.GetString("MessageBoxString_DeviceIsNotConnected");
+        sDeviceNotConnectedInfo = SysLanguageRM.GetString("MessageBoxString_DeviceIsNotConnected");
       }
       catch (Exception ex)
       {
@@ -478,10 +469,7 @@ out Int32 dwNeeded
     private void Installation()
     {
 
-      string section;
-      string key;
       StringBuilder sAPOnly = new StringBuilder(500);
-      bool isFileExist;
       Process usbset = new Process();
       StringBuilder MDL = new StringBuilder(500);
 
@@ -495,7 +483,7 @@ out Int32 dwNeeded
       sIniSectionModelCount = "PrinterCount";
       sIniKeyModelCount = "Count";
       sIniFilePathModel = System.IO.Path.GetTempPath() + "drivers.ini";
-      GetPrivateProfileString(sIniSectionModelCount, sIniKeyModelCount, "", sInimModelCountValue, 500, sIniFilePathModel);
+      GetPrivateProfileString(sIniSectionModelCount, sIniKeyModelCount, "", sIniModelCountValue, 500, sIniFilePathModel);
 
       // Default when no other branch changes it.
       sPortType = "Driver";
@@ -509,9 +497,7 @@ out Int32 dwNeeded
       // argument.
       usbset.StartInfo.Arguments = "\"" + MDL + "\"";
 
-      section = "CustomSelect";
-      key = "APOnly";
-      GetPrivateProfileString(section, key, "", sAPOnly, 500, sIniFilePath);
+      GetPrivateProfileString("CustomSelect", "APOnly", "", sAPOnly, 500, sIniFilePath);
       bOnlyAPInstall = sAPOnly.ToString() == "true";
 
       GetPrivateProfileString("NetworkPort", "PortName", "", sPortName, 500, sIniFilePath);
@@ -524,8 +510,7 @@ out Int32 dwNeeded
       }
       else if (sAPOnly.ToString() != "true")
       {
-        isFileExist = File.Exists(usbset.StartInfo.FileName);
-        if (isFileExist == false)
+        if (!File.Exists(usbset.StartInfo.FileName))
         {
           sPortType = "File";
         }
@@ -539,7 +524,7 @@ out Int32 dwNeeded
           // long as the user keeps answering Yes.
           while (usbset.ExitCode != 1)
           {
-            if (MessageBox.Show(sDeviceConnetedInfor, this.Text, MessageBoxButtons.YesNo) == DialogResult.Yes)
+            if (MessageBox.Show(sDeviceNotConnectedInfo, this.Text, MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
               usbset.Start();
               usbset.WaitForExit();
@@ -565,8 +550,7 @@ out Int32 dwNeeded
 
       // The worker starts only when CustomSelect.ini exists. Otherwise there is no progress,
       // RunWorkerCompleted never fires, and DlgFinished is never shown.
-      isFileExist = File.Exists(sIniFilePath);
-      if (isFileExist == true)
+      if (File.Exists(sIniFilePath))
       {
         backgroundWorker_InstallProgress.RunWorkerAsync(1);
       }
