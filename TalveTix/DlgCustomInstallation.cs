@@ -508,7 +508,7 @@ out Int32 dwNeeded
       {
         sPortType = "Network";
       }
-      else if (sAPOnly.ToString() != "true")
+      else if (!bOnlyAPInstall)
       {
         if (!File.Exists(usbset.StartInfo.FileName))
         {
